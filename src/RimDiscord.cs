@@ -1080,3 +1080,139 @@ namespace RimDiscord
         }
     }
 }
+
+// =====================================================================================
+// РАЗДЕЛ: Mod entry point (RimDiscordMod)
+// =====================================================================================
+namespace RimDiscord
+{
+    /// <summary>
+    /// The game constructs this once at start: settings are loaded, every Harmony patch in this
+    /// assembly is applied, then the native library is loaded and initialized.
+    /// </summary>
+    public class RimDiscordMod : Mod
+    {
+        // Discord application id (Developer Portal → Applications); replace with your own.
+        private const string DiscordAppId = "000000000000000000";
+
+        public static RimDiscordSettings Settings;
+
+        public RimDiscordMod(ModContentPack content) : base(content) {
+            Settings = GetSettings<RimDiscordSettings>();
+            try {
+                new Harmony("rimdiscord.richpresence").PatchAll(Assembly.GetExecutingAssembly());
+                Log.Message("[RimDiscord] Harmony patches applied.");
+            } catch (Exception ex) {
+                Log.Error("[RimDiscord] Harmony PatchAll failed: " + ex);
+            }
+            DiscordRPCHandler.Initialize(DiscordAppId, content.RootDir);
+        }
+
+        public override string SettingsCategory() {
+            return "RimDiscord";
+        }
+
+        /// <summary>
+        /// One checkbox per switch and one slider per interval, over the ranges GameStateWatcher
+        /// clamps to.
+        /// </summary>
+        public override void DoSettingsWindowContents(Rect inRect) {
+            RimDiscordSettings s = Settings;
+            var list = new Listing_Standard();
+            list.Begin(inRect);
+            list.CheckboxLabeled("Show storyteller", ref s.showStoryteller);
+            list.CheckboxLabeled("Show difficulty", ref s.showDifficulty);
+            list.CheckboxLabeled("Show colonists as party size", ref s.showColonistsAsParty);
+            list.CheckboxLabeled("Show playtime", ref s.showPlaytime);
+            list.CheckboxLabeled("Show season and year", ref s.showSeasonYear);
+            list.CheckboxLabeled("Show weather", ref s.showWeather);
+            list.CheckboxLabeled("Show colony wealth", ref s.showWealth);
+            list.CheckboxLabeled("Show raid points", ref s.showRaidPoints);
+            list.CheckboxLabeled("Show mod count in main menu", ref s.showModsCountInMenu);
+            list.CheckboxLabeled("Detect long pauses", ref s.detectLongPause);
+            list.Label("Heartbeat interval: " + s.heartbeatSeconds + " s");
+            s.heartbeatSeconds = (int)Math.Round(list.Slider(s.heartbeatSeconds, 2f, 60f));
+            list.Label("Main menu refresh: " + s.menuRefreshSeconds + " s");
+            s.menuRefreshSeconds = (int)Math.Round(list.Slider(s.menuRefreshSeconds, 1f, 15f));
+            list.Label("Long pause after: " + s.pauseThresholdMinutes + " min");
+            s.pauseThresholdMinutes = (int)Math.Round(list.Slider(s.pauseThresholdMinutes, 1f, 60f));
+            list.End();
+        }
+    }
+}
+
+// =====================================================================================
+// РАЗДЕЛ: Mod settings (RimDiscordSettings)
+// =====================================================================================
+namespace RimDiscord
+{
+    /// <summary>
+    /// Everything is shown and long pauses are detected by default; the game keeps the values
+    /// through ExposeData.
+    /// </summary>
+    public class RimDiscordSettings : ModSettings
+    {
+        public bool showStoryteller = true;
+        public bool showDifficulty = true;
+        public bool showColonistsAsParty = true;
+        public bool showPlaytime = true;
+        public bool showSeasonYear = true;
+        public bool showWeather = true;
+        public bool showWealth = true;
+        public bool showRaidPoints = true;
+        public bool showModsCountInMenu = true;
+        public bool detectLongPause = true;
+        public int heartbeatSeconds = 10;
+        public int menuRefreshSeconds = 5;
+        public int pauseThresholdMinutes = 5;
+
+        public override void ExposeData() {
+            base.ExposeData();
+            Scribe_Values.Look(ref showStoryteller, "showStoryteller", true);
+            Scribe_Values.Look(ref showDifficulty, "showDifficulty", true);
+            Scribe_Values.Look(ref showColonistsAsParty, "showColonistsAsParty", true);
+            Scribe_Values.Look(ref showPlaytime, "showPlaytime", true);
+            Scribe_Values.Look(ref showSeasonYear, "showSeasonYear", true);
+            Scribe_Values.Look(ref showWeather, "showWeather", true);
+            Scribe_Values.Look(ref showWealth, "showWealth", true);
+            Scribe_Values.Look(ref showRaidPoints, "showRaidPoints", true);
+            Scribe_Values.Look(ref showModsCountInMenu, "showModsCountInMenu", true);
+            Scribe_Values.Look(ref detectLongPause, "detectLongPause", true);
+            Scribe_Values.Look(ref heartbeatSeconds, "heartbeatSeconds", 10);
+            Scribe_Values.Look(ref menuRefreshSeconds, "menuRefreshSeconds", 5);
+            Scribe_Values.Look(ref pauseThresholdMinutes, "pauseThresholdMinutes", 5);
+        }
+    }
+}
+
+// =====================================================================================
+// РАЗДЕЛ: Texts (L10n)
+// =====================================================================================
+namespace RimDiscord
+{
+    /// <summary>
+    /// Plain English presence texts and formats.
+    /// </summary>
+    internal static class L10n
+    {
+        public static string AllClear => "All clear";
+        public static string Wounded => "Tending the wounded";
+        public static string Sick => "Colonists are sick";
+        public static string Unhappy => "Colonists are unhappy";
+        public static string Prospering => "Colony prospering";
+        public static string Caravan => "Caravan on the move";
+        public static string Trader => "Trader visiting";
+        public static string Quest => "New quest";
+        public static string DetailsMainMenu => "In the main menu";
+        public static string StateMainMenu => "Choosing what to play";
+        public static string DetailsNewGameWizard => "Setting up a new colony";
+        public static string StateNewGameWizard => "Picking scenario and colonists";
+        public static string DetailsNewGame => "Starting a new colony";
+        public static string StateNewGame => "Landing";
+
+        public static string ModsCount(int count) => count + " mods";
+        public static string WealthK(int thousands) => thousands + "k wealth";
+        public static string Duration(int hours, int minutes) => hours + "h " + minutes + "m";
+        public static string Paused(int minutes) => "Paused for " + minutes + " min";
+    }
+}
