@@ -282,8 +282,8 @@ namespace RimDiscord
             // anywhere turn into a logged false.
             try {
                 if (!string.IsNullOrEmpty(modRootDir)) {
-                    string dllDir = Path.Combine(modRootDir, DllName, "discord-rpc.dll");
-                    if (File.Exists(dllDir) && TryLoadLibrary(dllDir)) return true;
+                    string dllPath = Path.Combine(modRootDir, DllName, "discord-rpc.dll");
+                    if (File.Exists(dllPath) && TryLoadLibrary(dllPath)) return true;
                 }
 
                 // Assembly.Location can throw or be empty; the empty fallback makes the directory
@@ -298,8 +298,8 @@ namespace RimDiscord
                 // assembly in <mod>/Assemblies, the second pass finds
                 // <mod>/discord-rpc/discord-rpc.dll.
                 for (int depth = 0; depth < 4 && !string.IsNullOrEmpty(dir); depth++) {
-                    string dllDir = Path.Combine(dir, DllName, "discord-rpc.dll");
-                    if (File.Exists(dllDir) && TryLoadLibrary(dllDir)) return true;
+                    string dllPath = Path.Combine(dir, DllName, "discord-rpc.dll");
+                    if (File.Exists(dllPath) && TryLoadLibrary(dllPath)) return true;
                     dir = Path.GetDirectoryName(dir);
                 }
 
@@ -312,8 +312,8 @@ namespace RimDiscord
                         for (int i = 0; i < mods.Count; i++) {
                             ModContentPack mod = mods[i];
                             if (mod?.RootDir == null) continue;
-                            string modSub = Path.Combine(mod.RootDir, DllName, "discord-rpc.dll");
-                            if (File.Exists(modSub) && TryLoadLibrary(modSub)) return true;
+                            string dllPath = Path.Combine(mod.RootDir, DllName, "discord-rpc.dll");
+                            if (File.Exists(dllPath) && TryLoadLibrary(dllPath)) return true;
                         }
                     }
                 } catch (Exception ex) {
@@ -1062,13 +1062,13 @@ namespace RimDiscord
             // match ignoring case.
             try {
                 if (string.IsNullOrEmpty(label) || faction == null || faction.def == null) return label;
-                string without = faction.Name;          // имя фракции
-                string with_ = faction.def.label;       // label её def
-                if (string.IsNullOrEmpty(without) || string.IsNullOrEmpty(with_)) return label;
+                string factionName = faction.Name;     // имя фракции
+                string defLabel = faction.def.label;   // label её def
+                if (string.IsNullOrEmpty(factionName) || string.IsNullOrEmpty(defLabel)) return label;
                 // Если def.label совпадает с Name — оставляем как есть (нечего менять).
-                if (string.Equals(without, with_, StringComparison.OrdinalIgnoreCase)) return label;
-                if (label.IndexOf(without, StringComparison.Ordinal) < 0) return label;
-                return label.Replace(without, with_);
+                if (string.Equals(factionName, defLabel, StringComparison.OrdinalIgnoreCase)) return label;
+                if (label.IndexOf(factionName, StringComparison.Ordinal) < 0) return label;
+                return label.Replace(factionName, defLabel);
             } catch { return label; }
         }
 
