@@ -14,7 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Linq.Expressions;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using HarmonyLib;
